@@ -1,0 +1,47 @@
+using Autofac;
+using ALVEDOR.ArchivIndexerService.Logging;
+using Quartz;
+using Quartz.Spi;
+
+namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
+{
+    /// <summary>
+    /// Keeps a flag that tells a new job whether an earlier one is still out, so overlapping fires
+    /// skip the work.
+    /// </summary>
+    public class AiJobFacotry : IJobFactory
+    {
+        private readonly ILogger _logger;
+        private bool _anotherJobActive;
+        public AiJobFacotry(ILogger logger)
+        {
+            this._logger = logger;
+        }
+        /// <summary>
+        /// Must be set before the first trigger fires, because NewJob resolves from it without a
+        /// check.
+        /// </summary>
+        public IContainer? Builder { get; set; }
+
+        public IJob NewJob(TriggerFiredBundle bundle, IScheduler scheduler)
+        {
+            this._logger.LogInfo("New job requested.");
+
+            var jobInstance = this.Builder.Resolve<AiJob>();
+            // The first job gets false. Every job created before a return gets true.
+            jobInstance.AnotherJobActive = this._anotherJobActive;
+            this._anotherJobActive = true;
+
+            return jobInstance;
+        }
+
+        public void ReturnJob(IJob job)
+        {
+            // Copies the returned job's flag back. A job that ran carries false and clears it; a
+            // skipped job carries true.
+            this._anotherJobActive = ((AiJob)job).AnotherJobActive;
+            this._logger.LogInfo("Job returned.");
+        }
+    }
+
+}

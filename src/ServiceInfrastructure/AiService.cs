@@ -1,0 +1,59 @@
+using Quartz;
+using Quartz.Impl;
+
+using System;
+
+using ALVEDOR.ArchivIndexerService.Logging;
+using System.Reflection.Emit;
+
+namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
+{
+    public class AiService
+    {
+        private readonly ILogger _logger;
+        private readonly AiJobFacotry _jobFacotry;
+        private IScheduler _sched;
+
+        public AiService(ILogger logger, AiJobFacotry jobFacotry)
+        {
+            this._logger = logger;
+            this._jobFacotry = jobFacotry;
+        }
+
+        public void Start()
+        {
+            var _asUserinteractiveMode = Environment.UserInteractive;
+
+            this._logger.LogInfo("Archiv Indexer Service started.");
+            this._logger.LogDebug($"Run as Console: {_asUserinteractiveMode}");
+            ISchedulerFactory schedFact = new StdSchedulerFactory();
+
+            this._sched = schedFact.GetScheduler();
+            // Jobs are created through the factory so their dependencies are resolved from the
+            // container.
+            this._sched.JobFactory = this._jobFacotry;
+
+            var archiveIndexerJob = JobBuilder.Create<AiJob>().Build();
+
+            // No start time is set, so the first run fires right after Start, then every 30
+            // minutes without end.
+            var refreshDataTrigger = TriggerBuilder.Create()
+               .WithSimpleSchedule(x => x.WithIntervalInMinutes(30).RepeatForever())
+               .Build();
+
+            this._sched.ScheduleJob(archiveIndexerJob, refreshDataTrigger);
+
+            this._sched.Start();
+        }
+        public void Stop()
+        {
+            // Shutdown without arguments does not wait for a running job to finish.
+            this._sched.Shutdown();
+
+            this._logger.LogInfo("Archiv Indexer Service stopped.");
+
+
+        }
+    }
+
+}
