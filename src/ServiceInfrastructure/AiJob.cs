@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 using ALVEDOR.ArchivIndexerService.Logging;
 using ALVEDOR.ArchivIndexerService.Wrapper.Archiv;
@@ -51,7 +52,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
 
         public bool AnotherJobActive { get; set; }
 
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             // Set by the job factory; true while an earlier run has not been returned.
             if (this.AnotherJobActive == true)

@@ -28,7 +28,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
             this._logger.LogDebug($"Run as Console: {_asUserinteractiveMode}");
             ISchedulerFactory schedFact = new StdSchedulerFactory();
 
-            this._sched = schedFact.GetScheduler();
+            this._sched = schedFact.GetScheduler().GetAwaiter().GetResult();
             // Jobs are created through the factory so their dependencies are resolved from the
             // container.
             this._sched.JobFactory = this._jobFacotry;
@@ -41,14 +41,14 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
                .WithSimpleSchedule(x => x.WithIntervalInMinutes(30).RepeatForever())
                .Build();
 
-            this._sched.ScheduleJob(archiveIndexerJob, refreshDataTrigger);
+            this._sched.ScheduleJob(archiveIndexerJob, refreshDataTrigger).Wait();
 
-            this._sched.Start();
+            this._sched.Start().Wait();
         }
         public void Stop()
         {
             // Shutdown without arguments does not wait for a running job to finish.
-            this._sched.Shutdown();
+            this._sched.Shutdown().Wait();
 
             this._logger.LogInfo("Archiv Indexer Service stopped.");
 
