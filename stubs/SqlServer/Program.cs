@@ -1,6 +1,6 @@
 // Stand-in for SQL Server, which can't be had here: a TDS 7.4 server on 127.0.0.1 that keeps each
 // database named at login in its own SQLite file (<data folder>/<database>.sqlite, tables from
-// schema.sql). It speaks as much of the protocol as System.Data.SqlClient needs for the service's
+// schema.sql, built in). It speaks as much of the protocol as System.Data.SqlClient needs for the service's
 // statements: PRELOGIN without encryption and MARS, LOGIN7, SQL batches and sp_executesql RPCs
 // with int and nvarchar parameters; errors come back as ERROR tokens.
 // Usage: SqlServer.exe [port, default 1433] [data folder, default "data"]
@@ -168,8 +168,8 @@ namespace SqlServerStandIn
 			_db.Open();
 			using (var cmd = _db.CreateCommand())
 			{
-				var schema = Path.Combine(Path.GetDirectoryName(typeof(Session).Assembly.Location), "schema.sql");
-				cmd.CommandText = "PRAGMA busy_timeout = 5000;" + File.ReadAllText(schema);
+				using (var schema = new StreamReader(typeof(Session).Assembly.GetManifestResourceStream("schema.sql")))
+					cmd.CommandText = "PRAGMA busy_timeout = 5000;" + schema.ReadToEnd();
 				cmd.ExecuteNonQuery();
 			}
 
