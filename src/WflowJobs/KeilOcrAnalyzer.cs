@@ -44,9 +44,10 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
             else
             {
                 // Both watchers are enabled before the file is moved, so a result written quickly
-                // after the move is still seen.
-                var smartOcrOutErrorFsw = new FileSystemWatcher(this._settings.OcrErrorDirectory);
-                var smartOcrOutResultFsw = new FileSystemWatcher(this._settings.OcrResultDirectory);
+                // after the move is still seen. The settings' trailing backslash is cut off, since
+                // Mono's watcher takes the path as it is.
+                var smartOcrOutErrorFsw = new FileSystemWatcher(this._settings.OcrErrorDirectory.TrimEnd('\\'));
+                var smartOcrOutResultFsw = new FileSystemWatcher(this._settings.OcrResultDirectory.TrimEnd('\\'));
                 var done = false;
                 string newFileName = string.Empty;
                 smartOcrOutErrorFsw.EnableRaisingEvents = true;
