@@ -6,6 +6,10 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using ALVEDOR.ArchivIndexerService.Logging;
+using ALVEDOR.ArchivIndexerService.WflowJobs;
+using NLog;
+using NLog.Config;
 using ALVEDOR.ArchivIndexerService.ServiceInfrastructure;
 using Quartz;
 using Xunit;
@@ -57,6 +61,41 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			var scheduler = (IScheduler)typeof(AiService).GetField("_sched", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
 			Assert.True(scheduler.IsShutdown);
 			Assert.Contains("Archiv Indexer Service stopped.", Log.Text);
+		}
+
+		[Fact]
+		public void WithoutTheOcrServiceItsStepIsLeftOut()
+		{
+			using var standIns = new StandIns();
+			Assert.False(StandIns.Container().Resolve<ServiceAdapter>().CheckInstalledService());
+		}
+
+		[Fact]
+		public void MessagesGoToTheConsoleAndDebugMessagesToTheFileToo()
+		{
+			var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "ArchivIndexerService.log");
+			if (File.Exists(file)) File.Delete(file);
+			var console = new StringWriter();
+			var stdout = Console.Out;
+			var previous = LogManager.Configuration;
+			Console.SetOut(console);
+			LogManager.Configuration = new XmlLoggingConfiguration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NLog.config"));
+			try
+			{
+				var logger = new NLogBasedLogger("Archiv Indexer Service");
+				logger.LogInfo("info {0}", 1);
+				logger.LogDebug("debug {0}", 2);
+				LogManager.Flush();
+			}
+			finally
+			{
+				LogManager.Configuration = previous;
+				Console.SetOut(stdout);
+			}
+
+			Assert.Contains("INFO info 1", console.ToString());
+			Assert.DoesNotContain("debug 2", console.ToString());
+			Assert.Contains("DEBUG Archiv Indexer Service debug 2", File.ReadAllText(file));
 		}
 
 		[Fact]
