@@ -78,7 +78,7 @@ namespace SqlServerStandIn
 					}
 				}
 			}
-			catch (Exception ex) when (ex is IOException || ex is NotSupportedException)
+			catch (Exception ex)
 			{
 				Console.Error.WriteLine("Connection closed: " + ex.Message);
 			}
