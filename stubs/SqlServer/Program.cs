@@ -47,6 +47,8 @@ namespace SqlServerStandIn
 	internal class Session
 	{
 		private const byte TabularResult = 0x04;
+		private static readonly string Schema =
+			new StreamReader(typeof(Session).Assembly.GetManifestResourceStream("schema.sql")).ReadToEnd();
 		private readonly TcpClient _client;
 		private readonly Stream _stream;
 		private readonly string _dataFolder;
@@ -168,8 +170,7 @@ namespace SqlServerStandIn
 			_db.Open();
 			using (var cmd = _db.CreateCommand())
 			{
-				using (var schema = new StreamReader(typeof(Session).Assembly.GetManifestResourceStream("schema.sql")))
-					cmd.CommandText = "PRAGMA busy_timeout = 5000;" + schema.ReadToEnd();
+				cmd.CommandText = "PRAGMA busy_timeout = 5000;" + Schema;
 				cmd.ExecuteNonQuery();
 			}
 

@@ -36,11 +36,12 @@ namespace ALVEDOR.Archiv.bnNETArchivSrv
 		{
 			var result = new List<Tuple<string, string>>();
 			var store = Path.Combine(archivSrv.AppPath, "Archiv", archivHeaderId.ToString());
-			if (!Directory.Exists(store) || Directory.GetFiles(store).Length == 0) return result;
+			var files = Directory.Exists(store) ? Directory.GetFiles(store) : new string[0];
+			if (files.Length == 0) return result;
 
 			var target = Path.Combine(Path.GetTempPath(), "bnArchiv_" + archivHeaderId + "_" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(target);
-			foreach (var file in Directory.GetFiles(store))
+			foreach (var file in files)
 			{
 				var extracted = Path.Combine(target, Path.GetFileName(file));
 				File.Copy(file, extracted);
