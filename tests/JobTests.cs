@@ -42,6 +42,20 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			var indexed = standIns.Sql("Archiv", "select ID, Indiziert from ArchivHeader order by ID").Select(r => r[1]).ToArray();
 			Assert.Equal(new object[] { 1, 1, DBNull.Value }, indexed);
 			Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "bnArchiv_1_*").Concat(Directory.GetDirectories(Path.GetTempPath(), "bnArchiv_2_*")));
+
+			// An entry whose package can't be written stays unindexed.
+			standIns.AddEntry(4, "Angebot Weber", "weber.pdf", "Angebot 4004");
+			Directory.Delete(StandIns.TransferFolder, true);
+			File.WriteAllText(StandIns.TransferFolder, "");
+			try
+			{
+				await ((AiJob)StandIns.Container().Resolve<AiJobFacotry>().NewJob(null, null)).Execute(null);
+			}
+			finally
+			{
+				File.Delete(StandIns.TransferFolder);
+			}
+			Assert.Equal(DBNull.Value, standIns.Sql("Archiv", "select Indiziert from ArchivHeader where ID = 4").Single()[0]);
 		}
 
 		[Fact]
@@ -115,8 +129,10 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			Assert.DoesNotContain("New execution.", Log.Text);
 
 			factory.ReturnJob(second);
-			Assert.True(((AiJob)factory.NewJob(null, null)).AnotherJobActive);
+			var third = (AiJob)factory.NewJob(null, null);
+			Assert.True(third.AnotherJobActive);
 			factory.ReturnJob(first);
+			factory.ReturnJob(third);
 			Assert.False(((AiJob)factory.NewJob(null, null)).AnotherJobActive);
 		}
 	}

@@ -86,8 +86,9 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
                         using var archiv = this._archivSrvFactory.RequestArchivSrv();
 
                         // One Lucene transaction per ID. It is written only after all of that ID's
-                        // files are processed, so an exception skips the write.
+                        // files are processed, so an exception skips the write and the marking.
                         this._luceneClient.BeginneTransaktion();
+                        var recognized = false;
 
                         //get data from archive
                         this._logger.LogInfo($"Extract file-no \"{id}\" from archive.");
@@ -127,11 +128,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
                                 this._logger.LogInfo("Create lucence-exchange-file.");
                                 var package = this._luceneAdapater.CreatePackage(id, file.OriginFilename, resultText);
                                 this._luceneClient.VerarbeiteDatensatz(package);
-
-                                this._logger.LogInfo("Mark file as done.");
-                                // Marking is per ID, not per file: a single recognized file is
-                                // enough to exclude the ID from later runs.
-                                this._databaseAnalyser.SetFileIdAsDone(id);
+                                recognized = true;
                             }
 
                             //cleanup single file
@@ -149,6 +146,14 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
 
                         this._logger.LogInfo("Finishing Lucene-index.");
                         this._luceneClient.SchreibePaket();
+
+                        if (recognized)
+                        {
+                            this._logger.LogInfo("Mark file as done.");
+                            // Marking is per ID, not per file, and follows the written package: a
+                            // single recognized file is enough to exclude the ID from later runs.
+                            this._databaseAnalyser.SetFileIdAsDone(id);
+                        }
                     }
                     catch (Exception ex)
                     {
