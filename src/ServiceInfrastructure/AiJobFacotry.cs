@@ -13,6 +13,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
     {
         private readonly ILogger _logger;
         private bool _anotherJobActive;
+        private readonly object _lock = new object();
         public AiJobFacotry(ILogger logger)
         {
             this._logger = logger;
@@ -28,18 +29,24 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
             this._logger.LogInfo("New job requested.");
 
             var jobInstance = this.Builder.Resolve<AiJob>();
-            // The first job gets false. Every job created before a return gets true.
-            jobInstance.AnotherJobActive = this._anotherJobActive;
-            this._anotherJobActive = true;
+            // The first job gets false. Every job created before the running job's return gets
+            // true. NewJob and ReturnJob run on different scheduler threads.
+            lock (this._lock)
+            {
+                jobInstance.AnotherJobActive = this._anotherJobActive;
+                this._anotherJobActive = true;
+            }
 
             return jobInstance;
         }
 
         public void ReturnJob(IJob job)
         {
-            // Copies the returned job's flag back. A job that ran carries false and clears it; a
-            // skipped job carries true.
-            this._anotherJobActive = ((AiJob)job).AnotherJobActive;
+            // A job that ran carries false and clears the flag; a skipped job carries true and
+            // leaves it as it is.
+            if (!((AiJob)job).AnotherJobActive)
+                lock (this._lock)
+                    this._anotherJobActive = false;
             this._logger.LogInfo("Job returned.");
         }
     }
