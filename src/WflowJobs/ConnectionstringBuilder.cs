@@ -21,9 +21,8 @@ public class ConnectionstringBuilder
 
         string sqluser;
         string sqlpws;
-        // With exactly 5 parts the else branch reads parts[5] and throws; only 6 or more parts
-        // supply a user and password.
-        if (parts.Length < 5)
+        // Only 6 or more parts supply a user and password; fewer take the built-in login.
+        if (parts.Length < 6)
         {
             sqluser = "kwpadmin";
             sqlpws = "<db-password>";
