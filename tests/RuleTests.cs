@@ -156,6 +156,14 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			Assert.Equal(StandIns.Root + "/result/brief_ocr.pdf", analyzer.AnalyzePdfDocument(pdf));
 			Assert.False(File.Exists(pdf));
 
+			// After a failed move the watchers see no more files.
+			container.Resolve<ImportSettings>().OcrScanDirectory = StandIns.Root + "/fehlt/";
+			Assert.ThrowsAny<IOException>(() => analyzer.AnalyzePdfDocument(StandIns.Pdf(pdf, "Brief")));
+			Log.Clear();
+			File.WriteAllText(StandIns.Root + "/result/spaet.pdf", "ocr");
+			Thread.Sleep(2000);
+			Assert.DoesNotContain("File returns", Log.Text);
+
 			container.Resolve<ImportSettings>().OcrScanDirectory = "";
 			pdf = StandIns.Pdf(pdf, "Brief");
 			Assert.Equal(pdf, analyzer.AnalyzePdfDocument(pdf));
@@ -195,6 +203,7 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			Assert.Contains("Initial Catalog=Archiv; User =sa; Password = geheim;", login);
 			Assert.DoesNotContain("geheim", Log.Text);
 			Assert.Contains("Database=Archiv; Trusted_Connection=yes;", builder.GetConnnectionstring("sql|srv|Archiv||sa|"));
+			Assert.Contains("User =kwpadmin;", builder.GetConnnectionstring("sql|srv|Archiv||sa"));
 		}
 
 		[Fact]

@@ -45,9 +45,10 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
             {
                 // Both watchers are enabled before the file is moved, so a result written quickly
                 // after the move is still seen. The settings' trailing backslash is cut off, since
-                // Mono's watcher takes the path as it is.
-                var smartOcrOutErrorFsw = new FileSystemWatcher(this._settings.OcrErrorDirectory.TrimEnd('\\'));
-                var smartOcrOutResultFsw = new FileSystemWatcher(this._settings.OcrResultDirectory.TrimEnd('\\'));
+                // Mono's watcher takes the path as it is. Both are disposed when this call ends,
+                // also when the move throws.
+                using var smartOcrOutErrorFsw = new FileSystemWatcher(this._settings.OcrErrorDirectory.TrimEnd('\\'));
+                using var smartOcrOutResultFsw = new FileSystemWatcher(this._settings.OcrResultDirectory.TrimEnd('\\'));
                 var done = false;
                 string newFileName = string.Empty;
                 smartOcrOutErrorFsw.EnableRaisingEvents = true;
@@ -81,7 +82,8 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
 
                 this._logger.LogDebug($"Starting periode for Waiting.");
                 var start = DateTime.Now;
-                // The file is moved, not copied, so it is no longer at the input path.
+                // The file is moved, not copied, so it is no longer at the input path unless a
+                // timeout moves it back.
                 fileInfo.MoveTo(targetFilename);
 
                 while (!done)
@@ -95,6 +97,8 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
                         // Turns the OCR step off for every later call that uses these settings.
                         this._settings.OcrScanDirectory = string.Empty;
                         done = true;
+                        if (File.Exists(targetFilename))
+                            File.Move(targetFilename, filename);
                     }
                 }
 
