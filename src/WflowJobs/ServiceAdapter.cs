@@ -55,6 +55,8 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
             // counts as unavailable.
             var barcodeOcr = srvContr.FirstOrDefault(service => service.ServiceName == "BarcodeOCR");
             var result = barcodeOcr is not null && barcodeOcr.Status == ServiceControllerStatus.Running;
+            foreach (var service in srvContr)
+                service.Dispose();
 
             this._logger.LogDebug($"Checked for installed service \"BarcodeOCR\": {result}");
             return result;
