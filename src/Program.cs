@@ -60,7 +60,7 @@ namespace ALVEDOR.ArchivIndexerService
 			// Only the one-per-scope instance is handed the container, so the factory must stay
 			// InstancePerLifetimeScope; per-dependency registration would give instances without a
 			// Builder.
-			builder.RegisterType<AiJobFacotry>().InstancePerLifetimeScope();
+			builder.RegisterType<AiJobFactory>().InstancePerLifetimeScope();
 
 			// services
 			builder.RegisterType<AiService>();
@@ -83,7 +83,7 @@ namespace ALVEDOR.ArchivIndexerService
 
 			var container = builder.Build();
 			// Resolved from the root container, so this factory lives for the whole process.
-			var jobFactory = container.Resolve<AiJobFacotry>();
+			var jobFactory = container.Resolve<AiJobFactory>();
 			// Assigned after Build because the factory cannot receive the container it is
 			// registered in through its constructor.
 			jobFactory.Builder = container;

@@ -28,7 +28,7 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			standIns.AddEntry(3, "Geloescht", "alt.pdf", "Alt 3003", deleted: 1);
 			if (Directory.Exists(StandIns.TransferFolder)) Directory.Delete(StandIns.TransferFolder, true);
 
-			var job = (AiJob)StandIns.Container().Resolve<AiJobFacotry>().NewJob(null, null);
+			var job = (AiJob)StandIns.Container().Resolve<AiJobFactory>().NewJob(null, null);
 			await job.Execute(null);
 
 			var heartbeat = (string)standIns.Sql("Grunddaten", "select GrdInhalt from GrdFelde where GrdNummer = 'AIService'").Single()[0];
@@ -49,7 +49,7 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			File.WriteAllText(StandIns.TransferFolder, "");
 			try
 			{
-				await ((AiJob)StandIns.Container().Resolve<AiJobFacotry>().NewJob(null, null)).Execute(null);
+				await ((AiJob)StandIns.Container().Resolve<AiJobFactory>().NewJob(null, null)).Execute(null);
 			}
 			finally
 			{
@@ -116,7 +116,7 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 		public async Task AJobCreatedWhileAnotherIsOutSkipsItsRun()
 		{
 			using var standIns = new StandIns();
-			var factory = StandIns.Container().Resolve<AiJobFacotry>();
+			var factory = StandIns.Container().Resolve<AiJobFactory>();
 
 			var first = (AiJob)factory.NewJob(null, null);
 			var second = (AiJob)factory.NewJob(null, null);

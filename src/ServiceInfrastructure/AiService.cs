@@ -11,13 +11,13 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
     public class AiService
     {
         private readonly ILogger _logger;
-        private readonly AiJobFacotry _jobFacotry;
+        private readonly AiJobFactory _jobFactory;
         private IScheduler _sched;
 
-        public AiService(ILogger logger, AiJobFacotry jobFacotry)
+        public AiService(ILogger logger, AiJobFactory jobFactory)
         {
             this._logger = logger;
-            this._jobFacotry = jobFacotry;
+            this._jobFactory = jobFactory;
         }
 
         public void Start()
@@ -31,7 +31,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
             this._sched = schedFact.GetScheduler().GetAwaiter().GetResult();
             // Jobs are created through the factory so their dependencies are resolved from the
             // container.
-            this._sched.JobFactory = this._jobFacotry;
+            this._sched.JobFactory = this._jobFactory;
 
             var archiveIndexerJob = JobBuilder.Create<AiJob>().Build();
 

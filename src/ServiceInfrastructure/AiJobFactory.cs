@@ -9,12 +9,12 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
     /// Keeps a flag that tells a new job whether an earlier one is still out, so overlapping fires
     /// skip the work.
     /// </summary>
-    public class AiJobFacotry : IJobFactory
+    public class AiJobFactory : IJobFactory
     {
         private readonly ILogger _logger;
         private bool _anotherJobActive;
         private readonly object _lock = new object();
-        public AiJobFacotry(ILogger logger)
+        public AiJobFactory(ILogger logger)
         {
             this._logger = logger;
         }
