@@ -59,7 +59,7 @@ namespace ALVEDOR.ArchivIndexerService
 			builder.RegisterType<AiJob>();
 			// Only the one-per-scope instance is handed the container, so the factory must stay
 			// InstancePerLifetimeScope; per-dependency registration would give instances without a
-			// Builder.
+			// Container.
 			builder.RegisterType<AiJobFactory>().InstancePerLifetimeScope();
 
 			// services
@@ -86,7 +86,7 @@ namespace ALVEDOR.ArchivIndexerService
 			var jobFactory = container.Resolve<AiJobFactory>();
 			// Assigned after Build because the factory cannot receive the container it is
 			// registered in through its constructor.
-			jobFactory.Builder = container;
+			jobFactory.Container = container;
 
 			return container;
 		}

@@ -22,13 +22,13 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
         /// Must be set before the first trigger fires, because NewJob resolves from it without a
         /// check.
         /// </summary>
-        public IContainer? Builder { get; set; }
+        public IContainer? Container { get; set; }
 
         public IJob NewJob(TriggerFiredBundle bundle, IScheduler scheduler)
         {
             this._logger.LogInfo("New job requested.");
 
-            var jobInstance = this.Builder.Resolve<AiJob>();
+            var jobInstance = this.Container.Resolve<AiJob>();
             // The first job gets false. Every job created before the running job's return gets
             // true. NewJob and ReturnJob run on different scheduler threads.
             lock (this._lock)
