@@ -78,7 +78,7 @@ namespace ALVEDOR.ArchivIndexerService
 			builder.RegisterType<ArchivLuceneAdapterWrapper>().InstancePerLifetimeScope();
 			builder.RegisterType<ArchivSrvSettingsWrapper>().InstancePerLifetimeScope();
 			builder.RegisterType<LuceneClientWrapper>().InstancePerLifetimeScope();
-			builder.RegisterType<LuceneAdapater>().InstancePerLifetimeScope();
+			builder.RegisterType<LuceneAdapter>().InstancePerLifetimeScope();
 			builder.RegisterType<CleanupManager>().InstancePerLifetimeScope();
 
 			var container = builder.Build();

@@ -107,7 +107,7 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			standIns.AddEntry(11, "Verzeichnis", "plan.pdf");
 			standIns.Sql("Archiv", "update ArchivHeader set StrukturFix = @p0 where ID = @p1", "42", 11);
 			standIns.Sql("Archiv", "insert into ArchivVerzeichnisLink values (@p0, @p1)", 11, 7);
-			var adapter = StandIns.Container().Resolve<LuceneAdapater>();
+			var adapter = StandIns.Container().Resolve<LuceneAdapter>();
 
 			var package = adapter.CreatePackage(10, "plan.pdf", "Seite Eins");
 

@@ -30,11 +30,11 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
         private readonly KeilOcrAnalyzer _keilAnalyzer;
         private readonly OcrRecognizer _ocrRecognizer;
         private readonly LuceneClientWrapper _luceneClient;
-        private readonly LuceneAdapater _luceneAdapater;
+        private readonly LuceneAdapter _luceneAdapter;
         private readonly CleanupManager _cleanupManager;
         private readonly BasicsWrapperFactory _basicsWrapperFactory;
 
-        public AiJob(ILogger logger, GrunddatAdapter grunddatApdapter, ServiceAdapter serviceAdapter, DatabaseAnalyser databaseAnalyser, ArchivExtractor archivExtractor, ArchivSrvFactory archivSrvFactory, KeilOcrAnalyzer keilAnalyzer, OcrRecognizer ocrRecognizer, LuceneClientWrapper luceneClient, LuceneAdapater luceneAdapater, CleanupManager cleanupManager, BasicsWrapperFactory basicsWrapperFactory)
+        public AiJob(ILogger logger, GrunddatAdapter grunddatApdapter, ServiceAdapter serviceAdapter, DatabaseAnalyser databaseAnalyser, ArchivExtractor archivExtractor, ArchivSrvFactory archivSrvFactory, KeilOcrAnalyzer keilAnalyzer, OcrRecognizer ocrRecognizer, LuceneClientWrapper luceneClient, LuceneAdapter luceneAdapter, CleanupManager cleanupManager, BasicsWrapperFactory basicsWrapperFactory)
         {
             this._logger = logger;
             this._grunddatApdapter = grunddatApdapter;
@@ -45,7 +45,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
             this._keilAnalyzer = keilAnalyzer;
             this._ocrRecognizer = ocrRecognizer;
             this._luceneClient = luceneClient;
-            this._luceneAdapater = luceneAdapater;
+            this._luceneAdapter = luceneAdapter;
             this._cleanupManager = cleanupManager;
             this._basicsWrapperFactory = basicsWrapperFactory;
         }
@@ -126,7 +126,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
                             else
                             {
                                 this._logger.LogInfo("Create lucence-exchange-file.");
-                                var package = this._luceneAdapater.CreatePackage(id, file.OriginFilename, resultText);
+                                var package = this._luceneAdapter.CreatePackage(id, file.OriginFilename, resultText);
                                 this._luceneClient.VerarbeiteDatensatz(package);
                                 recognized = true;
                             }

@@ -10,13 +10,13 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs;
 /// Builds an ArchivTransaktion package from the archive database for one extracted file at its
 /// latest revision.
 /// </summary>
-public class LuceneAdapater
+public class LuceneAdapter
 {
     private readonly ILogger _logger;
     private readonly BasicsWrapperFactory _factory;
     private readonly ConnectionstringBuilder _connectionstringBuilder;
 
-    public LuceneAdapater(ILogger logger, BasicsWrapperFactory factory, ConnectionstringBuilder connectionstringBuilder)
+    public LuceneAdapter(ILogger logger, BasicsWrapperFactory factory, ConnectionstringBuilder connectionstringBuilder)
     {
         _logger = logger;
         _factory = factory;
