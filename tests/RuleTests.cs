@@ -198,12 +198,12 @@ namespace ALVEDOR.ArchivIndexerService.Tests
 			var builder = new ConnectionstringBuilder(Log.Logger);
 			Log.Clear();
 
-			var login = builder.GetConnnectionstring("sql|srv,1433|Archiv||sa|geheim");
+			var login = builder.GetConnectionstring("sql|srv,1433|Archiv||sa|geheim");
 
 			Assert.Contains("Initial Catalog=Archiv; User =sa; Password = geheim;", login);
 			Assert.DoesNotContain("geheim", Log.Text);
-			Assert.Contains("Database=Archiv; Trusted_Connection=yes;", builder.GetConnnectionstring("sql|srv|Archiv||sa|"));
-			Assert.Contains("User =kwpadmin;", builder.GetConnnectionstring("sql|srv|Archiv||sa"));
+			Assert.Contains("Database=Archiv; Trusted_Connection=yes;", builder.GetConnectionstring("sql|srv|Archiv||sa|"));
+			Assert.Contains("User =kwpadmin;", builder.GetConnectionstring("sql|srv|Archiv||sa"));
 		}
 
 		[Fact]

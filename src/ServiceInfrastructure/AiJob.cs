@@ -21,7 +21,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
     /// </summary>
     public class AiJob : IJob
     {
-        private readonly GrunddatAdapter _grunddatApdapter;
+        private readonly GrunddatAdapter _grunddatAdapter;
         private readonly ILogger _logger;
         private readonly ServiceAdapter _serviceAdapter;
         private readonly DatabaseAnalyser _databaseAnalyser;
@@ -34,10 +34,10 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
         private readonly CleanupManager _cleanupManager;
         private readonly BasicsWrapperFactory _basicsWrapperFactory;
 
-        public AiJob(ILogger logger, GrunddatAdapter grunddatApdapter, ServiceAdapter serviceAdapter, DatabaseAnalyser databaseAnalyser, ArchivExtractor archivExtractor, ArchivSrvFactory archivSrvFactory, KeilOcrAnalyzer keilAnalyzer, OcrRecognizer ocrRecognizer, LuceneClientWrapper luceneClient, LuceneAdapter luceneAdapter, CleanupManager cleanupManager, BasicsWrapperFactory basicsWrapperFactory)
+        public AiJob(ILogger logger, GrunddatAdapter grunddatAdapter, ServiceAdapter serviceAdapter, DatabaseAnalyser databaseAnalyser, ArchivExtractor archivExtractor, ArchivSrvFactory archivSrvFactory, KeilOcrAnalyzer keilAnalyzer, OcrRecognizer ocrRecognizer, LuceneClientWrapper luceneClient, LuceneAdapter luceneAdapter, CleanupManager cleanupManager, BasicsWrapperFactory basicsWrapperFactory)
         {
             this._logger = logger;
-            this._grunddatApdapter = grunddatApdapter;
+            this._grunddatAdapter = grunddatAdapter;
             this._serviceAdapter = serviceAdapter;
             this._databaseAnalyser = databaseAnalyser;
             this._archivExtractor = archivExtractor;
@@ -66,7 +66,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
             try
             {
                 this._logger.LogInfo("Log Alive-State to bnWin.");
-                this._grunddatApdapter.LogIsAlive();
+                this._grunddatAdapter.LogIsAlive();
 
                 this._logger.LogDebug("Checking for installed OCR-service.");
                 // Checked once per run. When unavailable, every file of this run bypasses the

@@ -12,7 +12,7 @@ public class ConnectionstringBuilder
     /// Expects a '|'-separated string in which index 1 is the server and index 2 is the database;
     /// fewer than three parts throws IndexOutOfRange.
     /// </summary>
-    public string GetConnnectionstring(string connectionBnwinStyle)
+    public string GetConnectionstring(string connectionBnwinStyle)
     {
         _logger.LogDebug("Get Connectionstring for: " + HidePassword(connectionBnwinStyle));
         var parts = connectionBnwinStyle.Split('|');
@@ -20,30 +20,30 @@ public class ConnectionstringBuilder
         var sqldb = parts[2];
 
         string sqluser;
-        string sqlpws;
+        string sqlpwd;
         // Only 6 or more parts supply a user and password; fewer take the built-in login.
         if (parts.Length < 6)
         {
             sqluser = "kwpadmin";
-            sqlpws = "<db-password>";
+            sqlpwd = "<db-password>";
         }
         else
         {
             sqluser = parts[4];
-            sqlpws = parts[5];
+            sqlpwd = parts[5];
         }
 
         // An empty user or password switches to Windows integrated authentication.
-        var conn = string.IsNullOrEmpty(sqluser) || string.IsNullOrEmpty(sqlpws)
+        var conn = string.IsNullOrEmpty(sqluser) || string.IsNullOrEmpty(sqlpwd)
             ? $@"Server=" + sqlserver + "; Database=" + sqldb + "; Trusted_Connection=yes; Language=German; MultipleActiveResultSets = true;"
-            : $@"Server =" + sqlserver + "; Initial Catalog=" + sqldb + "; User =" + sqluser + "; Password = " + sqlpws + "; Language=German; MultipleActiveResultSets = true;";
+            : $@"Server =" + sqlserver + "; Initial Catalog=" + sqldb + "; User =" + sqluser + "; Password = " + sqlpwd + "; Language=German; MultipleActiveResultSets = true;";
 
-        _logger.LogDebug("Connectioninfo converted: " + (string.IsNullOrEmpty(sqlpws) ? conn : conn.Replace(sqlpws, "***")));
+        _logger.LogDebug("Connectioninfo converted: " + (string.IsNullOrEmpty(sqlpwd) ? conn : conn.Replace(sqlpwd, "***")));
         return conn;
     }
 
     /// <summary>
-    /// Masks index 5, the same slot GetConnnectionstring reads the password from.
+    /// Masks index 5, the same slot GetConnectionstring reads the password from.
     /// </summary>
     internal static string HidePassword(string connectionBnwinStyle)
     {

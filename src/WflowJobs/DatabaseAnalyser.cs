@@ -64,7 +64,7 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
             if (!fullqualifiedConnectionstring.StartsWith("sql", StringComparison.CurrentCultureIgnoreCase))
                 throw new InvalidOperationException("Archives-Database is no Sql-database!");
 
-            var connectionString = this._connectionstringBuilder.GetConnnectionstring(fullqualifiedConnectionstring);
+            var connectionString = this._connectionstringBuilder.GetConnectionstring(fullqualifiedConnectionstring);
             return connectionString;
         }
 

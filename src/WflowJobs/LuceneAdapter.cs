@@ -35,7 +35,7 @@ public class LuceneAdapter
         if (!connstring.StartsWith("sql", StringComparison.CurrentCultureIgnoreCase))
             throw new InvalidOperationException("Archives-Database is no Sql-database!");
 
-        connstring = _connectionstringBuilder.GetConnnectionstring(connstring);
+        connstring = _connectionstringBuilder.GetConnectionstring(connstring);
         return connstring;
     }
 

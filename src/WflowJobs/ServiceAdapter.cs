@@ -28,7 +28,7 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
         {
             try
             {
-                return this.GetSvcInstalled() && this.GetPrepairedDirectories();
+                return this.GetSvcInstalled() && this.GetPreparedDirectories();
             }
             catch (Exception ex)
             {
@@ -37,7 +37,7 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
             return false;
         }
 
-        private bool GetPrepairedDirectories()
+        private bool GetPreparedDirectories()
         {
             var result = !string.IsNullOrEmpty(this._settings.OcrScanDirectory)
                 && !string.IsNullOrEmpty(this._settings.OcrResultDirectory)

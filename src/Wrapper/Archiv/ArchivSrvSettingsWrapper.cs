@@ -56,7 +56,7 @@ public class ArchivSrvSettingsWrapper : BnWinWrapper
         if (!connstring.StartsWith("sql", StringComparison.CurrentCultureIgnoreCase))
             throw new InvalidOperationException("Grddaten-Database is no Sql-database!");
 
-        connstring = _connstringBuilder.GetConnnectionstring(connstring);
+        connstring = _connstringBuilder.GetConnectionstring(connstring);
 
         string archivSettings;
 
