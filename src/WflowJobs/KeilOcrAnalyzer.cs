@@ -57,7 +57,7 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
                 this._logger.LogDebug($"Filesystemwatcher for  {fileInfo.Name} initialized.");
 
                 // set sfw defaults
-                FileSystemEventHandler _formatedEventHandler = (object sender, FileSystemEventArgs args) =>
+                FileSystemEventHandler fileReturnedHandler = (object sender, FileSystemEventArgs args) =>
                 {
                     var fsw = (FileSystemWatcher)sender;
                     // Either directory ends the wait, so the returned path may be an
@@ -67,8 +67,8 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
                     this._logger.LogDebug($"File returns form Keil-Analyzer in {fsw.Path}.");
                 };
 
-                smartOcrOutErrorFsw.Created += _formatedEventHandler;
-                smartOcrOutResultFsw.Created += _formatedEventHandler;
+                smartOcrOutErrorFsw.Created += fileReturnedHandler;
+                smartOcrOutResultFsw.Created += fileReturnedHandler;
 
                 this._logger.LogDebug($"Copying {fileInfo.Name} to In-Directory of Keil-OCR.");
 
@@ -103,8 +103,8 @@ namespace ALVEDOR.ArchivIndexerService.WflowJobs
                 }
 
                 // unset sfw defaults
-                smartOcrOutErrorFsw.Created -= _formatedEventHandler;
-                smartOcrOutResultFsw.Created -= _formatedEventHandler;
+                smartOcrOutErrorFsw.Created -= fileReturnedHandler;
+                smartOcrOutResultFsw.Created -= fileReturnedHandler;
                 return newFileName;
             }
         }

@@ -255,10 +255,10 @@ where ArchivHeader.ID = @ArchivItemId and Dateiname = @ArchivDateiname )"; //26 
                 while (reader.Read())
                 {
                     // Column 1 is BezugsArt; column 0, the relation Id, is not used.
-                    var id = reader.GetInt32(1);
+                    var bezugsart = reader.GetInt32(1);
                     var nr = reader.GetValue(2).ToString();
 
-                    completeResult += $" {id}_{nr}";
+                    completeResult += $" {bezugsart}_{nr}";
                 }
 
                 _logger.LogDebug("ExtendFreieBezuege: " + completeResult);
@@ -289,9 +289,9 @@ where ArchivHeader.ID = @ArchivItemId and Dateiname = @ArchivDateiname )"; //26 
     /// <summary>
     /// Unknown codes give an empty label, not an exception.
     /// </summary>
-    private static string GetLabelBezugsArt(int vorgangsart)
+    private static string GetLabelBezugsArt(int bezugsart)
     {
-        switch (vorgangsart)
+        switch (bezugsart)
         {
             case -1:
                 return string.Empty;

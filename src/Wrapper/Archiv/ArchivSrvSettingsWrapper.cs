@@ -67,11 +67,11 @@ public class ArchivSrvSettingsWrapper : BnWinWrapper
             {
                 command.CommandText = "select GrdInhalt from GrdFelde where GrdNummer = 'bnNetArchiv';";
 
-                var reader_xml = command.ExecuteReader();
+                var reader = command.ExecuteReader();
 
                 // A missing settings row is cached as disabled, so a row added later is not seen
                 // by this instance.
-                if (!reader_xml.HasRows || !reader_xml.Read())
+                if (!reader.HasRows || !reader.Read())
                 {
                     Logger.LogWarning("Archiv settings not set up. Ocr-Recognition disabled!");
 
@@ -79,7 +79,7 @@ public class ArchivSrvSettingsWrapper : BnWinWrapper
                     return _ocrEnabled.Value;
                 }
 
-                archivSettings = reader_xml.GetString(0);
+                archivSettings = reader.GetString(0);
             }
         }
 
@@ -87,16 +87,16 @@ public class ArchivSrvSettingsWrapper : BnWinWrapper
 
         // The XML text is copied into a byte array and deserialized from a fresh stream, because
         // disposing the writer also closes the first stream.
-        using (var sreader = new MemoryStream())
+        using (var settingsStream = new MemoryStream())
         {
-            using (var sw = new StreamWriter(sreader))
+            using (var sw = new StreamWriter(settingsStream))
             {
                 sw.BaseStream.Seek(0, SeekOrigin.End);
                 sw.WriteLine(archivSettings);
             }
 
             var ser = new XmlSerializer(_typeSettings);
-            var settingObj = ser.Deserialize(new MemoryStream(sreader.ToArray()));
+            var settingObj = ser.Deserialize(new MemoryStream(settingsStream.ToArray()));
 
             Logger.LogDebug("Archiv settings are deserialized.");
 

@@ -120,10 +120,10 @@ namespace ALVEDOR.ArchivIndexerService.Wrapper.Basics
 		public string GetDbConnectionstring(DbArt dbArt)
 		{
 			var paramTypes = new[] { _basicsAssembly.GetType("ALVEDOR.Basics.bnNETDBConnect.DBArten") };
-			var methodWriteDirect = _typeDbConnect.GetMethod("GetDBPfad", paramTypes);
+			var methodGetDbPfad = _typeDbConnect.GetMethod("GetDBPfad", paramTypes);
 			var parameters = new object[] { (int)dbArt };
 			// Returns null when GetDBPfad cannot be found.
-			var resDbPath = methodWriteDirect?.Invoke(_dbConnect, parameters);
+			var resDbPath = methodGetDbPfad?.Invoke(_dbConnect, parameters);
 			return (string)resDbPath;
 		}
 
