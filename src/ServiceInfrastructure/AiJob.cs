@@ -10,7 +10,6 @@ using ALVEDOR.ArchivIndexerService.Wrapper.Lucene;
 using ALVEDOR.ArchivIndexerService.WflowJobs;
 
 using Quartz;
-using static ALVEDOR.ArchivIndexerService.WflowJobs.ServiceAdapter;
 
 namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
 {
@@ -55,7 +54,7 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
         public async Task Execute(IJobExecutionContext context)
         {
             // Set by the job factory; true while an earlier run has not been returned.
-            if (this.AnotherJobActive == true)
+            if (this.AnotherJobActive)
             {
                 this._logger.LogInfo($"Another job is active, so skipping this execution.");
                 return;

@@ -4,7 +4,6 @@ using Quartz.Impl;
 using System;
 
 using ALVEDOR.ArchivIndexerService.Logging;
-using System.Reflection.Emit;
 
 namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
 {
@@ -22,10 +21,9 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
 
         public void Start()
         {
-            var _asUserinteractiveMode = Environment.UserInteractive;
 
             this._logger.LogInfo("Archiv Indexer Service started.");
-            this._logger.LogDebug($"Run as Console: {_asUserinteractiveMode}");
+            this._logger.LogDebug($"Run as Console: {Environment.UserInteractive}");
             ISchedulerFactory schedFact = new StdSchedulerFactory();
 
             this._sched = schedFact.GetScheduler().GetAwaiter().GetResult();

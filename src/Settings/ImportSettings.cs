@@ -53,7 +53,7 @@ namespace ALVEDOR.ArchivIndexerService.Settings
 			bool b;
 			const string keyname = "BnWinEigeneGrunddaten";
 			// A missing or unparsable value leaves BnWinEigeneGrunddaten false.
-			if (bool.TryParse(ConfigurationManager.AppSettings["BnWinEigeneGrunddaten"], out b))
+			if (bool.TryParse(ConfigurationManager.AppSettings[keyname], out b))
 				BnWinEigeneGrunddaten = b;
 			_logger.LogDebug($"{keyname}: {BnWinEigeneGrunddaten}");
 		}

@@ -88,25 +88,25 @@ where ArchivHeader.ID = @ArchivItemId and Dateiname = @ArchivDateiname )"; //26 
 
                 // Columns 3 to 5 and 7 to 11 are wrapped in isnull in the query, so GetString does
                 // not fail on nulls there.
-                lucenePaket.ArchivitemBetreff = (reader.GetString(3)).LuceneNormalize();
-                lucenePaket.ArchivitemBemerkung = (reader.GetString(4)).LuceneNormalize();
-                lucenePaket.ArchivitemDokumenttyp = (reader.GetString(5)).LuceneNormalize();
-                lucenePaket.ArchivitemStrukturfix = (reader.GetValue(6).ToString()).LuceneNormalize().Trim();
-                lucenePaket.ArchivitemBenutzerfeld1 = (reader.GetString(7)).LuceneNormalize();
-                lucenePaket.ArchivitemBenutzerfeld2 = (reader.GetString(8)).LuceneNormalize();
-                lucenePaket.ArchivitemBenutzerfeld3 = (reader.GetString(9)).LuceneNormalize();
-                lucenePaket.ArchivitemBenutzerfeld4 = (reader.GetString(10)).LuceneNormalize();
-                lucenePaket.ArchivitemBenutzerfeld5 = (reader.GetString(11)).LuceneNormalize();
-                lucenePaket.ArchivitemKategorie = (reader.GetValue(12).ToString()).LuceneNormalize();
+                lucenePaket.ArchivitemBetreff = reader.GetString(3).LuceneNormalize();
+                lucenePaket.ArchivitemBemerkung = reader.GetString(4).LuceneNormalize();
+                lucenePaket.ArchivitemDokumenttyp = reader.GetString(5).LuceneNormalize();
+                lucenePaket.ArchivitemStrukturfix = reader.GetValue(6).ToString().LuceneNormalize().Trim();
+                lucenePaket.ArchivitemBenutzerfeld1 = reader.GetString(7).LuceneNormalize();
+                lucenePaket.ArchivitemBenutzerfeld2 = reader.GetString(8).LuceneNormalize();
+                lucenePaket.ArchivitemBenutzerfeld3 = reader.GetString(9).LuceneNormalize();
+                lucenePaket.ArchivitemBenutzerfeld4 = reader.GetString(10).LuceneNormalize();
+                lucenePaket.ArchivitemBenutzerfeld5 = reader.GetString(11).LuceneNormalize();
+                lucenePaket.ArchivitemKategorie = reader.GetValue(12).ToString().LuceneNormalize();
                 // GetDateTime and GetInt32 throw on a null in these columns, since the query gives
                 // them no isnull fallback.
                 lucenePaket.ArchivitemErstelltam = reader.GetDateTime(13).ToShortDateString();
                 lucenePaket.ArchivitemGeaendertam = reader.GetDateTime(14).ToShortDateString();
                 lucenePaket.ArchivfilerevisionRevision = reader.GetInt32(15).ToString();
-                lucenePaket.ArchivfilerevisionDateiname = (reader.GetValue(16).ToString()).LuceneNormalize();
-                lucenePaket.ArchivfilerevisionDateiendung = (reader.GetValue(17).ToString()).LuceneNormalize();
-                lucenePaket.ArchivfilerevisionBemerkung = (reader.GetValue(18).ToString()).LuceneNormalize();
-                lucenePaket.ArchivfilerevisionNurlinkurl = (reader.GetValue(19).ToString()).LuceneNormalize();
+                lucenePaket.ArchivfilerevisionDateiname = reader.GetValue(16).ToString().LuceneNormalize();
+                lucenePaket.ArchivfilerevisionDateiendung = reader.GetValue(17).ToString().LuceneNormalize();
+                lucenePaket.ArchivfilerevisionBemerkung = reader.GetValue(18).ToString().LuceneNormalize();
+                lucenePaket.ArchivfilerevisionNurlinkurl = reader.GetValue(19).ToString().LuceneNormalize();
                 // -1000 is the isnull default the query uses when the header has no directory
                 // link.
                 lucenePaket.ArchivverzeichnisId = reader.GetInt32(20).ToString();

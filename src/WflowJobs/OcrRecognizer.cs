@@ -39,7 +39,7 @@ public class OcrRecognizer
         _logger.LogDebug("Checking File " + ocrRecognizedFile + " by ALVEDOR.");
 
         Thread.Sleep(2000);
-        var ext = (new FileInfo(ocrRecognizedFile).Extension);
+        var ext = new FileInfo(ocrRecognizedFile).Extension;
 
         var ocrText = string.Empty;
         var exceptionText = string.Empty;
