@@ -21,7 +21,6 @@ namespace ALVEDOR.ArchivIndexerService.ServiceInfrastructure
 
         public void Start()
         {
-
             this._logger.LogInfo("Archiv Indexer Service started.");
             this._logger.LogDebug($"Run as Console: {Environment.UserInteractive}");
             ISchedulerFactory schedFact = new StdSchedulerFactory();
